@@ -114,8 +114,8 @@ static class Updater
 			{
 				rsa.ImportParameters(new RSAParameters
 				{
-					Modulus = Unhex("df5ada74ec1bcb82fa92c1213ec4792af8b6915cb2060ff6dd4082a77bc4d06b3f73ffc7ccf2a9787579a1a9038c481d38326d8caa20c8b5223d372439a026570367f961744bd06b2fb983067440da61814fee12869d339b77bb107318455514d0cb29113f133a8188c74a9a168413d37fb13ef44c125ecbba49920c31df26245c001705fcf69ad555b21c7c0b8b5dea480bc720434742d59115a52a0294574017c26f291dabfe6acf8f8955b038216da5f2e9db1b9789b03e780b295a0247677936cdd099b2f7b648f47b1f91809e69da942507c1a853986b039f31de46ea5999d33ac8e9e0305d5e7e2302ff99dbdd5725cdc90c71c11df5405c9fe385b1862709b15700c76f785e621b55d3255550195ac0e537db2276fa0eceede39fea2f129676800ca01db25bac93dabc77ba43721e5d13be769267da876ec3afc6007f35c6373117f8210baaad0e566a834a350de6685082d74d7e32e84d9ddc9b89ad39365d36015e112b51839c4111b9f801b78c2c9b4b37da510e80ef33a71ab51f"),
-					Exponent = Unhex("010001")
+					Modulus = Unhex(UpdateConfig.ModulusHex),
+					Exponent = Unhex(UpdateConfig.ExponentHex)
 				});
 				return rsa.VerifyData(data, sig, HashAlgorithmName.SHA256,
 					RSASignaturePadding.Pkcs1);
@@ -218,7 +218,7 @@ static class Updater
 		// OR keeps the protocols already enabled and adds TLS 1.2.
 		ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
-		string baseUrl = "https://download.updates.example/";
+		string baseUrl = Environment.GetEnvironmentVariable("MW2_UPDATE_URL") ?? UpdateConfig.Url;
 		Dictionary<string, object> latest;
 		try
 		{
@@ -704,9 +704,9 @@ static class Updater
 
 	static bool GameRunning(string root)
 	{
-		string exe = Path.GetFullPath(Full(root, "Bin/ZalriviaII.exe"));
+		string exe = Path.GetFullPath(Full(root, "Bin/" + Launcher.GameExe));
 		foreach (var p in Process.GetProcessesByName(
-			Path.GetFileNameWithoutExtension("ZalriviaII.exe")))
+			Path.GetFileNameWithoutExtension(Launcher.GameExe)))
 		{
 			using (p)
 			{
