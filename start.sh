@@ -18,6 +18,4 @@ until grep -qs serving install/server.out; do
 	kill -0 $server 2>/dev/null || { cat install/server.out; exit 1; }
 	sleep 0.2
 done
-code=0
-MW2_UPDATE_URL="http://127.0.0.1:$PORT/" mono install/Launcher.exe "$@" || code=$?
-exit $code
+MW2_UPDATE_URL="http://127.0.0.1:$PORT/" mono install/Launcher.exe "$@"

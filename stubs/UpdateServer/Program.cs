@@ -8,12 +8,11 @@ using System.Threading;
 
 public static class UpdateServer
 {
-	static int Main(string[] argv)
+	static void Main(string[] argv)
 	{
 		var listener = Start(int.Parse(argv[0]), argv[1]);
 		Console.WriteLine("serving " + Path.GetFullPath(argv[1]) + " at " + string.Join(" ", listener.Prefixes));
 		Thread.Sleep(Timeout.Infinite);
-		return 0;
 	}
 
 	public static HttpListener Start(int port, string folder)
