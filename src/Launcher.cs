@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -98,7 +99,9 @@ public static class Launcher
 		{
 			WorkingDirectory = bin,
 			UseShellExecute = false,
-			Arguments = string.Join(" ", args.Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")),
+			// Backslashes before a quote, or at the end, are doubled so the quote stays a quote.
+			Arguments = string.Join(" ", args.Select(a => "\"" +
+				Regex.Replace(Regex.Replace(a, @"(\\*)""", "$1$1\\\""), @"(\\+)\z", "$1$1") + "\"")),
 		};
 		Process.Start(psi);
 		return 0;

@@ -438,7 +438,11 @@ static class Updater
 						response = null;
 					}
 					else
+					{
+						// Any other error answer is closed too, so its connection goes back to the pool.
+						if (http != null) http.Close();
 						throw;
+					}
 				}
 				if (response != null)
 				{
