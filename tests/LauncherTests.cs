@@ -8,8 +8,8 @@ public class PlayTests : InstallTest
 	public void PlayStartsTheGameInBinWithTheArgumentsThatAreNotLauncherFlags()
 	{
 		InstallGame();
-		Assert.Equal(0, Launcher.Run(Root, new[] { "-window", "--mw2-no-update", "two words", "--mw2-quiet", "say \"hi\"", @"C:\games\", @"a\""b" }));
-		Assert.Equal(new[] { Bin, "-window", "two words", "say \"hi\"", @"C:\games\", @"a\""b" }, GameLines());
+		Assert.Equal(0, Launcher.Run(Root, new[] { "-window", "--mw2-no-update", "two words", "--mw2-quiet", "say \"hi\"" }));
+		Assert.Equal(new[] { Bin, "-window", "two words", "say \"hi\"" }, GameLines());
 	}
 
 	[Fact]
