@@ -41,12 +41,12 @@ public static class Launcher
 		// Each Take and TakeValue removes its flag from args, so only the remaining arguments
 		// reach the game.
 		Updater.Quiet = Take(args, "--mw2-quiet");
-		var tee = TakeValue(args, "--mw2-log");
-		if (tee != null) Updater.SetLog(tee);
+		var logPath = TakeValue(args, "--mw2-log");
+		if (logPath != null) Updater.SetLog(logPath);
 
-		var apply = TakeValue(args, "--mw2-apply");
+		var staging = TakeValue(args, "--mw2-apply");
 		// Apply mode runs on its own; its UpdateResult becomes the process exit code.
-		if (apply != null) return (int)Updater.Apply(root, apply, null);
+		if (staging != null) return (int)Updater.Apply(root, staging, null);
 
 		if (Take(args, "--mw2-recover"))
 		{
