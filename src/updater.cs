@@ -391,9 +391,9 @@ static class Updater
 		if (installed != null)
 		{
 			// Case-insensitive, so a file whose name changed only in case is not deleted.
-			var gone = new HashSet<string>(next.Files.Keys, StringComparer.OrdinalIgnoreCase);
+			var kept = new HashSet<string>(next.Files.Keys, StringComparer.OrdinalIgnoreCase);
 			foreach (var rel in installed.Files.Keys.OrderBy(k => k, StringComparer.Ordinal))
-				if (!gone.Contains(rel) && File.Exists(Full(root, rel)))
+				if (!kept.Contains(rel) && File.Exists(Full(root, rel)))
 					plan.Delete.Add(rel);
 		}
 		// The manifest and signature always come last in the plan. They are replaced only after
@@ -407,7 +407,7 @@ static class Updater
 	{
 		string part = Path.Combine(dir, hash + ".gz.part");
 		string tmp = Path.Combine(dir, hash + ".tmp");
-		string final_ = Path.Combine(dir, hash);
+		string blob = Path.Combine(dir, hash);
 		for (int attempt = 1; attempt <= Attempts; attempt++)
 		{
 			if (ui.Cancelled) return false;
@@ -454,7 +454,7 @@ static class Updater
 						if (!resumed) resume = 0;
 						long total = response.ContentLength >= 0
 							? resume + response.ContentLength : -1;
-						long so_far = resume;
+						long soFar = resume;
 						using (var stream = response.GetResponseStream())
 						using (var file = new FileStream(part,
 							resumed ? FileMode.Append : FileMode.Create))
@@ -465,14 +465,14 @@ static class Updater
 							{
 								if (ui.Cancelled) return false;
 								file.Write(buffer, 0, n);
-								so_far += n;
-								progress(so_far);
+								soFar += n;
+								progress(soFar);
 							}
 						}
 						// A body shorter than its Content-Length throws into the retry path. The
 						// .part is kept, so the next attempt resumes from it.
-						if (total >= 0 && so_far < total)
-							throw new IOException("closed at " + so_far + " of " + total + " bytes");
+						if (total >= 0 && soFar < total)
+							throw new IOException("closed at " + soFar + " of " + total + " bytes");
 					}
 				}
 				using (var gzip = new GZipStream(File.OpenRead(part), CompressionMode.Decompress))
@@ -488,8 +488,8 @@ static class Updater
 					continue;
 				}
 				// File.Move throws if the destination exists, so a leftover blob is removed first.
-				if (File.Exists(final_)) File.Delete(final_);
-				File.Move(tmp, final_);
+				if (File.Exists(blob)) File.Delete(blob);
+				File.Move(tmp, blob);
 				File.Delete(part);
 				return true;
 			}
